@@ -30,6 +30,8 @@ namespace SignVsix
                 if (ValidateSignatures(package))
                 {
                     Console.WriteLine("signvsix: VSIX signed succesfully");
+                    // Saves the package, as Exit skips Dispose.
+                    package.Close();
                     Environment.Exit(0);
                 }
                 else
