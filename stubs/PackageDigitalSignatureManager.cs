@@ -44,7 +44,7 @@ namespace System.IO.Packaging
             }
             var signature = package.CreatePart(new Uri("/package/services/digital-signature/xml-signature/" + Guid.NewGuid() + ".psdsxs", UriKind.Relative), "text/plain");
             package.GetPart(SignatureOrigin).CreateRelationship(signature.Uri, TargetMode.Internal, Types + "signature");
-            // Saves the relationship parts before they are digested.
+            // Writes the relationship parts before they are digested.
             package.Flush();
 
             var names = string.Join("\n", parts);
